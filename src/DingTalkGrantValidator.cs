@@ -9,6 +9,7 @@ using IdentityModel;
 using IdentityServer4.Models;
 using IdentityServer4.Validation;
 using Microsoft.AspNetCore.Identity;
+using IdentityUser = Volo.Abp.Identity.IdentityUser;
 using Microsoft.Extensions.Logging;
 using Top.Api;
 using Volo.Abp.Data;

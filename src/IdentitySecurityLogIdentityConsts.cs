@@ -1,0 +1,5 @@
+namespace IxvoLio.Abp.Identity;
+public static class IdentitySecurityLogIdentityConsts
+{
+    public const string DingTalk = "DingTalk";
+}
