@@ -16,7 +16,7 @@ public class DingTalkGrantValidatorTests
         Environment.SetEnvironmentVariable("DINGTALK_SERVER", "http://127.0.0.1:5101");
         var server = Process.Start("dotnet", "run ../../../../stubs/DingTalkServer.cs --urls http://127.0.0.1:5101");
         AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill(true);
-        while (!new HttpClient().GetAsync("http://127.0.0.1:5101").ContinueWith(t => t.IsCompletedSuccessfully).Result) Thread.Sleep(500);
+        while (!server.HasExited && !new HttpClient().GetAsync("http://127.0.0.1:5101").ContinueWith(t => t.IsCompletedSuccessfully).Result) Thread.Sleep(500);
         var app = AbpApplicationFactory.Create<AbpIdentityServerDingTalkModule>(o => o.Configuration.BasePath = Path.GetFullPath("../../../../example"));
         app.Initialize();
         return app.ServiceProvider;
